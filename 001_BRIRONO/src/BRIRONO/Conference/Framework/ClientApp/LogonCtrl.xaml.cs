@@ -1,0 +1,31 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Net.NetworkInformation;
+
+using BRIRONO.Conference.Framework;
+using BRIRONO.Conference.Framework.ClientApp;
+using BRIRONO.Conference.Framework.ClientLib;
+using BRIRONO.Shared;
+using BRIRONO.Shared.ClientLib;
+using BRIRONO.Shared.LocalHeroClientCommand;
+using BRIRONO.Shared.LocalHeroRemoteCommand;
+
+namespace BRIRONO.Conference.Framework.ClientApp
+{
+    /// <summary>
+    /// LogonCtrl.xaml 的交互逻辑
+    /// </summary>
+    public partial class LogonCtrl : UserControl
+    {
+        /// <summary>
+        /// Code-behind for the XAML user control; the constructor only builds the visual tree and
+        /// adds no handlers or state.
+        /// </summary>
+        public LogonCtrl()
+        {
+            // Loads the markup, so no named elements can be used before this call.
+            InitializeComponent();
+
+        }
+    }
+}

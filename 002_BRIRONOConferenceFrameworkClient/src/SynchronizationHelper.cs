@@ -1,0 +1,34 @@
+namespace BRIRONO.Conference.Framework.ClientCommLib
+{
+    using System;
+    using System.Threading;
+
+    /// <summary>
+    /// Runs actions on the synchronization context that was current when the helper was created
+    /// </summary>
+    public class SynchronizationHelper
+    {
+        /// <summary>
+        /// Captured in the constructor; null when constructed on a thread with no synchronization
+        /// context.
+        /// </summary>
+        private SynchronizationContext SynchronizationContext { get; }
+
+        public SynchronizationHelper()
+        {
+            SynchronizationContext = SynchronizationContext.Current;
+        }
+
+        public void Invoke( Action action )
+        {
+            // Send blocks the caller until the action has run on the captured context.
+            SynchronizationContext.Send( (_) => action.Invoke(), null );
+        }
+
+        public void InvokeAsync( Action action )
+        {
+            // Post queues the action and returns without waiting.
+            SynchronizationContext.Post( (_) => action.Invoke(), null );
+        }
+    }
+}
