@@ -24,7 +24,12 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
         /// <summary>
         /// This must match BrironoCFSocket.PING_CMD
         /// </summary>
-        SocketPing       = (byte) '*'
+        SocketPing       = (byte) '*',
+
+        /// <summary>
+        /// The command of a BinaryMessage made without one, e.g. from an empty frame.
+        /// </summary>
+        Invalid          = 0xFF
     }
 
 }

@@ -13,6 +13,7 @@ using Svg;
 using BRIRONO.Conference.Framework.Logging;
 using BRIRONO.Shared.UtilityLib;
 using System.Web;
+using APICommon = BRIRONO.Conference.Framework.ClientCommLib;
 
 namespace BRIRONO.Conference.Framework.ClientCommLib {
 	internal partial class BrironoCFApi : RefObject {
