@@ -75,7 +75,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 
 		// Closes never wait for the server: they may be asked for while an event is handled.
 		public void Close() {
-			_ws?.CloseAsync();
+			_ws?.CloseAsync(CloseStatusCode.Normal);
 		}
 
 		public void Close(int code) {

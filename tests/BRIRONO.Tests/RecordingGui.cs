@@ -92,21 +92,22 @@ namespace BRIRONO.Tests
         public bool Has(string e) => Events.Contains(e);
 
         /// <summary>
-        /// Waits until an event starting with prefix is recorded; fails the test after the timeout.
+        /// Waits until count events starting with prefix are recorded and returns the last of them;
+        /// fails the test after the timeout.
         /// </summary>
-        public string WaitFor(string prefix, int timeoutMs = 10000)
+        public string WaitFor(string prefix, int count = 1, int timeoutMs = 10000)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             lock (_events)
             {
                 while (true)
                 {
-                    var hit = _events.FirstOrDefault(e => e.StartsWith(prefix));
-                    if (hit != null)
-                        return hit;
+                    var hits = _events.Where(e => e.StartsWith(prefix)).ToList();
+                    if (hits.Count >= count)
+                        return hits[count - 1];
                     var left = end - DateTime.UtcNow;
                     if (left <= TimeSpan.Zero)
-                        throw new TimeoutException("No '" + prefix + "' in: " + string.Join(" | ", _events));
+                        throw new TimeoutException("No '" + prefix + "' x" + count + " in: " + string.Join(" | ", _events));
                     Monitor.Wait(_events, left);
                 }
             }
@@ -139,7 +140,7 @@ namespace BRIRONO.Tests
         public void OnReady(EndpointInfo ei) { Ready = ei; Record("OnReady"); }
         public void OnWebSocketClose(int closeStatusCode) => Record("OnWebSocketClose:" + closeStatusCode);
         public void OnWebSocketError(string msg, Message origMsg, int? closeStatusCode) => Record("OnWebSocketError:" + msg);
-        public void OnIncomingCall(Message m) { IncomingCall = m; Record("OnIncomingCall"); }
+        public void OnIncomingCall(Message m) { IncomingCall = m; Record("OnIncomingCall:" + m.GetJsonDataObject<IncomingCallParams>().RemoteDisplayName); }
         public void OnIncomingCallStatus(bool connected) => Record("OnIncomingCallStatus:" + connected);
         public void UpdateUserList(UserListResponseParams ulp) { UserList = ulp; Record("UpdateUserList"); }
         public void UpdateUserListEntry(UserListEntry ule) { UserListEntry = ule; Record("UpdateUserListEntry:" + ule.Name + ":" + ule.IsOnCall); }
