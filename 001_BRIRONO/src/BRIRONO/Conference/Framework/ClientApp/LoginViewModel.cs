@@ -109,6 +109,7 @@ namespace BRIRONO.Conference.Framework.ClientApp
 
         private void ShowSettings()
         {
+            MainVM.SettingsVM.TempSetts = Setts.GetDeepCopy();
             MainVM.SettingsShowing = true;
         }
 

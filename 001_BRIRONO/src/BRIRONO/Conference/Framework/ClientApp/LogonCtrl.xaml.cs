@@ -4,11 +4,7 @@ using System.Net.NetworkInformation;
 
 using BRIRONO.Conference.Framework;
 using BRIRONO.Conference.Framework.ClientApp;
-using BRIRONO.Conference.Framework.ClientLib;
 using BRIRONO.Shared;
-using BRIRONO.Shared.ClientLib;
-using BRIRONO.Shared.LocalHeroClientCommand;
-using BRIRONO.Shared.LocalHeroRemoteCommand;
 
 namespace BRIRONO.Conference.Framework.ClientApp
 {

@@ -307,13 +307,13 @@ namespace BRIRONO.Conference.Framework.ClientApp
             get
             {
                 // A null IncomingCallInfo is shown the same as a direct call.
-                switch (IncomingCallInfo?.CallType ?? IncomingCallType.DirectCall)
+                switch (IncomingCallInfo?.CallType ?? IncomingCallType.Normal)
                 {
-                    case IncomingCallType.ConferenceCall:
+                    case IncomingCallType.Conference:
                         return "Conference Call from:";
-                    case IncomingCallType.QueueCall:
+                    case IncomingCallType.Queue:
                         return "Queue Call from:";
-                    case IncomingCallType.DirectCall:
+                    case IncomingCallType.Normal:
                     default:
                         return "Incoming Call from:";
                 }

@@ -108,11 +108,11 @@ namespace BRIRONO.Conference.Framework.ClientApp
             set { Set(ref _isBusyShowing, value); }
         }
 
-        public void SetBusyShowing(bool fIsShowing, string szBusyText,bool fShowCancelButton=false)
+        public void SetBusyShowing(bool fIsShowing, string szBusyText = "", bool allowCancel = false)
         {
             IsBusyShowing = fIsShowing;
             BusyText = szBusyText;
-            ShowBusyCancelButton = fShowCancelButton;
+            ShowBusyCancelButton = allowCancel;
         }
 
         public bool IsModalDialogShowing
@@ -225,6 +225,23 @@ namespace BRIRONO.Conference.Framework.ClientApp
         {
             get { return _mainWindowCallbacks; }
             set { Set(ref _mainWindowCallbacks, value); }
+        }
+
+        public MainViewModel(IMainWindowCallbacks mainWindowCallbacks)
+        {
+            MainWindowCallbacks = mainWindowCallbacks;
+            Setts = Settings.Load();
+            // Made on the UI thread, so the engine's and the socket's events reach the view models there.
+            syncObj = new SynchronizationHelper();
+            _api = new BrironoCFApi(this, syncObj);
+            LoginVM = new LoginViewModel(this);
+            LoggedInVM = new LoggedInViewModel(this);
+            SettingsVM = new SettingsViewModel(this);
+            m_MediaPlayer = new MediaPlayer();
+            m_MediaPlayer.MediaEnded += M_MediaPlayer_MediaEnded;
+            m_MediaPlayer.MediaFailed += M_MediaPlayer_MediaFailed;
+            ReconnectTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            ReconnectTimer.Tick += ReconnectTimer_Tick;
         }
 
         private void M_MediaPlayer_MediaFailed(object sender, ExceptionEventArgs e)
@@ -420,28 +437,28 @@ namespace BRIRONO.Conference.Framework.ClientApp
 
         void BRIRONOGuiCallbacks.OnCallEnded(CallTerminateReasons reasons)
         {
-            if (reasons.HasFlag(CallTerminateReasons.ERROR))
+            if (reasons.HasFlag(CallTerminateReasons.EngineError))
             {
                 this.ShowModalDialog(true, "An error occurred during the call. The call has been ended.");
             }
             else if (LoggedInVM.IsInCall == false)
             {
                 // if we are NOT in a call...
-                if (reasons.HasFlag(CallTerminateReasons.TIMED_OUT))
+                if (reasons.HasFlag(CallTerminateReasons.RingTimeout))
                 {
                     this.ShowModalDialog(true, "The call was not answered.");
                 }
-                else if (reasons.HasFlag(CallTerminateReasons.REJECTED))
+                else if (reasons.HasFlag(CallTerminateReasons.Rejected))
                 {
                     this.ShowModalDialog(true, "The call was rejected by the other party.");
                 }
-                else if (reasons.HasFlag(CallTerminateReasons.OTHER_END_ANSWERED_CALL))
+                else if (reasons.HasFlag(CallTerminateReasons.AlreadyAnswered))
                 {
                     this.ShowModalDialog(true, "This queue call has already been answered.");
                 }
-                else if (!reasons.HasFlag(CallTerminateReasons.OTHER_END_CONNECTION_ERROR))
+                else if (!reasons.HasFlag(CallTerminateReasons.EndpointDisconnect))
                 {
-                    if (reasons.HasFlag(CallTerminateReasons.OTHER_END_PARTIALLY_CONNECTED) || reasons.HasFlag(CallTerminateReasons.OTHER_END_SERVER_NOT_FOUND))
+                    if (reasons.HasFlag(CallTerminateReasons.Busy) || reasons.HasFlag(CallTerminateReasons.NoEndpointsAvailable))
                     {
                         this.ShowModalDialog(true, "The caller is not available.");
                     }
@@ -513,13 +530,13 @@ namespace BRIRONO.Conference.Framework.ClientApp
             LoggedInVM.IsCallIncoming = false;
             var oldIsLoggedInValue = IsLoggedIn;
             IsLoggedIn = false;
-            if (closeStatusCode == (int)TerminateReason.LOGOFF_OTHER)
+            if (closeStatusCode == (int)TerminateReason.UserEndpointLimit)
             {
                 this.ShowYesNoDialog(true,
                     "Another user is already logged on with this username from a different computer. Would you like to forcibly disconnect that user?");
                 return;
             }
-            else if (closeStatusCode == (int)TerminateReason.REQUEST_DISCONNECT)
+            else if (closeStatusCode == (int)TerminateReason.UserForcedLogin)
             {
                 TerminateReason tr = (TerminateReason)closeStatusCode;
                 LoginVM.LoginFailReason = "Disconnected (" + tr.GetStringValue() + ")";
@@ -530,21 +547,21 @@ namespace BRIRONO.Conference.Framework.ClientApp
             {
                 switch ((TerminateReason)closeStatusCode)
                 {
-                    case TerminateReason.LOGOFF_GENERIC:
-                    case TerminateReason.UNRECOGNIZED_COMPANY:
-                    case TerminateReason.BAD_COMPANY:
-                    case TerminateReason.BAD_COMPANY_KEY:
-                    case TerminateReason.BAD_USER:
-                    case TerminateReason.BAD_TRANSPORT_TYPE:
-                    case TerminateReason.CLIENT_TOO_OLD:
-                    case TerminateReason.GUID_MISSING:
-                    case TerminateReason.REQUEST_DISCONNECT:
-                    case TerminateReason.MALFORMED_USER_DATA:
-                    case TerminateReason.PWD_MISMATCH:
+                    case TerminateReason.Unknown:
+                    case TerminateReason.CompanyDeleted:
+                    case TerminateReason.CompanyNotActive:
+                    case TerminateReason.KioskAuthKeyChanged:
+                    case TerminateReason.UserNotActive:
+                    case TerminateReason.CompanyExpired:
+                    case TerminateReason.UnsupportedClient:
+                    case TerminateReason.NoCredentials:
+                    case TerminateReason.UserForcedLogin:
+                    case TerminateReason.UserDeleted:
+                    case TerminateReason.InvalidCredentials:
                         this.NeedsReconnect = false;
                         return;
 
-                    case TerminateReason.LOGOFF_SERVER_ERROR:
+                    case TerminateReason.RegisterTimeout:
                     default:
                         NeedsReconnect = true;
                         StartReconnectTimer();
@@ -839,7 +856,7 @@ namespace BRIRONO.Conference.Framework.ClientApp
                 return System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + @"\NoVideo.svg";
             }
         }
-        ClientInfo BRIRONOGuiCallbacks.ClientInfo { get; }
+        ClientInfo BRIRONOGuiCallbacks.ClientInfo { get; } = new ClientInfo { Revision = SVNINFO.RevisionNumber, Type = ClientType.AppWindows };
 
         AgoraAPI.VideoProfileType BRIRONOGuiCallbacks.AgoraVideoProfile
         {

@@ -1,5 +1,4 @@
 using BRIRONO.Conference.Framework.ClientCommLib;
-using BRIRONO.Conference.Framework.ClientCommLib.DataObjects;
 using System.Windows;
 using System.Windows.Controls;
 
