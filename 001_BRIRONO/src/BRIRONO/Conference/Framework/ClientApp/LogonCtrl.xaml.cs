@@ -23,5 +23,17 @@ namespace BRIRONO.Conference.Framework.ClientApp
             InitializeComponent();
 
         }
+
+        // A PasswordBox can't be bound: its text is copied to and from LoginViewModel.Password.
+        private void PasswordInput_Loaded(object sender, RoutedEventArgs e)
+        {
+            PasswordInput.Password = (DataContext as LoginViewModel)?.Password ?? string.Empty;
+        }
+
+        private void PasswordInput_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is LoginViewModel vm)
+                vm.Password = PasswordInput.Password;
+        }
     }
 }
