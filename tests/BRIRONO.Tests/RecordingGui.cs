@@ -14,7 +14,6 @@ namespace BRIRONO.Tests
     {
         private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
         private readonly Thread _thread;
-        public Exception LastError;
 
         public PumpContext()
         {
@@ -24,7 +23,7 @@ namespace BRIRONO.Tests
                 foreach (var a in _queue.GetConsumingEnumerable())
                 {
                     try { a(); }
-                    catch (Exception e) { LastError = e; }
+                    catch (Exception) { }   // A failing handler must not stop the pump: the test times out instead
                 }
             }) { IsBackground = true };
             _thread.Start();
@@ -71,11 +70,10 @@ namespace BRIRONO.Tests
     {
         private readonly List<string> _events = new List<string>();
 
-        public bool? PreviewState, ScreenShareState, MicMuted;
+        public bool? PreviewState, MicMuted;
         public int? SpeakerPercent;
         public EndpointInfo Ready;
         public UserListResponseParams UserList;
-        public UserListEntry UserListEntry;
         public Message IncomingCall;
 
         public void Record(string e)
@@ -88,8 +86,6 @@ namespace BRIRONO.Tests
         }
 
         public string[] Events { get { lock (_events) return _events.ToArray(); } }
-
-        public bool Has(string e) => Events.Contains(e);
 
         /// <summary>
         /// Waits until count events starting with prefix are recorded and returns the last of them;
@@ -119,7 +115,7 @@ namespace BRIRONO.Tests
         public bool PreviewMaxWidthIsPx => true;
         public bool PreviewMaxHeightIsPx => true;
         public bool PreviewGuiState { set { PreviewState = value; } }
-        public bool ScreenShareGuiState { set { ScreenShareState = value; } }
+        public bool ScreenShareGuiState { set { } }
         public int SpeakerGuiPercent { set { SpeakerPercent = value; } }
         public bool MicMuteGuiState { set { MicMuted = value; } }
         public string NoVidSvgPath => null;
@@ -143,6 +139,6 @@ namespace BRIRONO.Tests
         public void OnIncomingCall(Message m) { IncomingCall = m; Record("OnIncomingCall:" + m.GetJsonDataObject<IncomingCallParams>().RemoteDisplayName); }
         public void OnIncomingCallStatus(bool connected) => Record("OnIncomingCallStatus:" + connected);
         public void UpdateUserList(UserListResponseParams ulp) { UserList = ulp; Record("UpdateUserList"); }
-        public void UpdateUserListEntry(UserListEntry ule) { UserListEntry = ule; Record("UpdateUserListEntry:" + ule.Name + ":" + ule.IsOnCall); }
+        public void UpdateUserListEntry(UserListEntry ule) { Record("UpdateUserListEntry:" + ule.Name + ":" + ule.IsOnCall); }
     }
 }
