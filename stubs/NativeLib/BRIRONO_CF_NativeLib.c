@@ -3,7 +3,8 @@
  * that can't be had here. It exports the functions BrironoCFApi.CAPI declares and keeps them
  * plain: no video, no audio, no window. Rooms are folders under the temp dir (one file per uid),
  * shared by every engine on this machine; while in a room, a thread reports the other uids that
- * join (OnUserJoined) and, about once a second, OnAgoraStats.
+ * join (OnUserJoined) and, about once a second, OnAgoraStats; when its own uid file is removed
+ * from outside, it leaves the room and reports OnLeave (Leave_BrironoCF itself reports nothing).
  * Build: gcc -shared -fPIC -o libBRIRONO_CF_NativeLib.so BRIRONO_CF_NativeLib.c -lpthread
  * A C# bool is a 4-byte int here; strings are UTF-8.
  */
@@ -69,6 +70,33 @@ static int StillInRoom(RoomWatch *w)
     return same;
 }
 
+/* Leaves the room, if in one; the caller holds e->lock. */
+static void LeaveRoom(Engine *e)
+{
+    if (e->inRoom) {
+        char own[1100];
+        snprintf(own, sizeof own, "%s/%d", e->roomDir, e->uid);
+        unlink(own);
+        rmdir(e->roomDir);
+        e->inRoom = 0;
+        e->generation++;
+    }
+}
+
+/* True once, when the room was lost from outside (the own uid file is gone) and is now left; a
+ * leave asked for through Leave_BrironoCF changes the generation first and is never taken for it. */
+static int RoomLost(RoomWatch *w)
+{
+    char own[1100];
+    snprintf(own, sizeof own, "%s/%d", w->roomDir, w->uid);
+    pthread_mutex_lock(&w->e->lock);
+    int lost = w->e->generation == w->generation && access(own, F_OK) != 0;
+    if (lost)
+        LeaveRoom(w->e);
+    pthread_mutex_unlock(&w->e->lock);
+    return lost;
+}
+
 static void *WatchRoom(void *arg)
 {
     RoomWatch *w = arg;
@@ -95,6 +123,8 @@ static void *WatchRoom(void *arg)
             closedir(d);
         if (++tick % 10 == 0 && w->e->callbacks[CB_STATS] && StillInRoom(w))
             ((OnStatsFn)w->e->callbacks[CB_STATS])(users, (int)(time(NULL) - start), 0, 0);
+        if (RoomLost(w) && w->e->callbacks[CB_LEAVE])
+            ((OnVoidFn)w->e->callbacks[CB_LEAVE])();
         usleep(100 * 1000);
     }
     free(w);
@@ -134,14 +164,7 @@ void SetUid_BrironoCF(Engine *e, int uid) { e->uid = uid; }
 void Leave_BrironoCF(Engine *e)
 {
     pthread_mutex_lock(&e->lock);
-    if (e->inRoom) {
-        char own[1100];
-        snprintf(own, sizeof own, "%s/%d", e->roomDir, e->uid);
-        unlink(own);
-        rmdir(e->roomDir);
-        e->inRoom = 0;
-        e->generation++;
-    }
+    LeaveRoom(e);
     pthread_mutex_unlock(&e->lock);
 }
 

@@ -203,6 +203,19 @@ namespace BRIRONO.Tests
         }
 
         [Fact]
+        public void RoomLostByTheEngineEndsTheCallWithEngineErrorOnce()
+        {
+            var bob = CallBob();
+            long callId = _ctx.Run(() => BrironoCFApi.WebSocket._callId);
+            File.Delete(Path.Combine(Path.GetTempPath(), "BRIRONO_CF_rooms", callId.ToString(), _gui.Ready.Id.ToString()));
+
+            bob.Log.WaitFor("CallTerminated:AllAlone");
+            _gui.WaitFor("OnCallEnded:EngineError");
+            Assert.True(SpinWait.SpinUntil(() => _ctx.Run(() => BrironoCFApi.WebSocket._callId) == 0, 10000));
+            Assert.Single(_gui.Events, e => e.StartsWith("OnCallEnded:"));
+        }
+
+        [Fact]
         public void CallingNobodyOnlineEndsWithNoEndpointsAvailable()
         {
             LogOn(Alice, "alice-pw");
