@@ -300,15 +300,13 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		}
 
 		public void OpenWebSocket(string url, string username, string password, string machineName, bool ForceLogoffOtherUsers) {
-			// Credentials go in the query string. HtmlEncode is HTML entity encoding, not URL
-			// encoding.
-			url = string.Format("{0}?u={1}&p={2}&n={3}&r={4}&t={5}&f={6}", url, HttpUtility.HtmlEncode(username), HttpUtility.HtmlEncode(password),
-				HttpUtility.HtmlEncode(machineName), MainWnd.ClientInfo.Revision, (int)MainWnd.ClientInfo.Type, ForceLogoffOtherUsers.ToString());
+			url = string.Format("{0}?u={1}&p={2}&n={3}&r={4}&t={5}&f={6}", url, HttpUtility.UrlEncode(username), HttpUtility.UrlEncode(password),
+				HttpUtility.UrlEncode(machineName), MainWnd.ClientInfo.Revision, (int)MainWnd.ClientInfo.Type, ForceLogoffOtherUsers.ToString());
 			OpenWebSocket(url);
 		}
 
 		public void OpenWebSocket(string url, string auth, string kioskName) {
-			url = string.Format("{0}?c={1}&k={2}&r={3}&t={4}", url, HttpUtility.HtmlEncode(auth), HttpUtility.HtmlEncode(kioskName),
+			url = string.Format("{0}?c={1}&k={2}&r={3}&t={4}", url, HttpUtility.UrlEncode(auth), HttpUtility.UrlEncode(kioskName),
 				MainWnd.ClientInfo.Revision, (int)MainWnd.ClientInfo.Type);
 			OpenWebSocket(url);
 		}

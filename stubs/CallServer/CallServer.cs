@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using System.Web;
 using BRIRONO.Conference.Framework.ClientCommLib;
 using Newtonsoft.Json;
 using WebSocketSharp;
@@ -141,20 +140,14 @@ namespace BRIRONO.Conference.Framework.CallServerStandIn
         private static Message Terminated(long callId, CallTerminateReasons reasons) =>
             Request(MessageCommand.CallTerminated, new CallTerminatedParams { CallId = callId, Reasons = reasons });
 
-        /// <summary>
-        /// A query value as the client wrote it: it HTML-encodes the values it puts in the URL.
-        /// </summary>
-        private static string QueryValue(NameValueCollection query, string key) =>
-            query[key] == null ? null : HttpUtility.HtmlDecode(query[key]);
-
         private void LogOn(Endpoint ep, NameValueCollection query)
         {
             lock (_lock)
             {
-                string kioskKey = QueryValue(query, "c");
+                string kioskKey = query["c"];
                 if (kioskKey != null)
                 {
-                    string kioskName = QueryValue(query, "k");
+                    string kioskName = query["k"];
                     if (kioskKey != _company.KioskAuthKey || string.IsNullOrEmpty(kioskName))
                     {
                         ep.Refuse(TerminateReason.InvalidCredentials);
@@ -165,7 +158,7 @@ namespace BRIRONO.Conference.Framework.CallServerStandIn
                 }
                 else
                 {
-                    string name = QueryValue(query, "u"), pass = QueryValue(query, "p");
+                    string name = query["u"], pass = query["p"];
                     if (string.IsNullOrEmpty(name) || pass == null)
                     {
                         ep.Refuse(TerminateReason.NoCredentials);
@@ -180,7 +173,7 @@ namespace BRIRONO.Conference.Framework.CallServerStandIn
                     Endpoint old = _endpoints.FirstOrDefault(e => e.User == user);
                     if (old != null)
                     {
-                        if (!string.Equals(QueryValue(query, "f"), bool.TrueString, StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(query["f"], bool.TrueString, StringComparison.OrdinalIgnoreCase))
                         {
                             ep.Refuse(TerminateReason.UserEndpointLimit);
                             return;

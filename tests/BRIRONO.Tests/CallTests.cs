@@ -169,6 +169,14 @@ namespace BRIRONO.Tests
         }
 
         [Fact]
+        public void PasswordHoldingUrlSymbolsLogsOn()
+        {
+            LogOn("dave@example.com", "Dave#2026&Co+");
+            _gui.WaitFor("OnReady");
+            Assert.Equal("Dave", _gui.Ready.DisplayName);
+        }
+
+        [Fact]
         public void KioskLogsOnWithTheAuthKey()
         {
             _logons++;
