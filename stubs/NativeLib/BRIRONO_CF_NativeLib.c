@@ -83,14 +83,13 @@ static void LeaveRoom(Engine *e)
     }
 }
 
-/* True once, when the room was lost from outside (the own uid file is gone) and is now left; a
- * leave asked for through Leave_BrironoCF changes the generation first and is never taken for it. */
-static int RoomLost(RoomWatch *w)
+/* True once, when the room was lost from outside (the own uid file was not listed) and is now
+ * left; a leave asked for through Leave_BrironoCF changes the generation first and is never taken
+ * for it. */
+static int RoomLost(RoomWatch *w, int ownListed)
 {
-    char own[1100];
-    snprintf(own, sizeof own, "%s/%d", w->roomDir, w->uid);
     pthread_mutex_lock(&w->e->lock);
-    int lost = w->e->generation == w->generation && access(own, F_OK) != 0;
+    int lost = w->e->generation == w->generation && !ownListed;
     if (lost)
         LeaveRoom(w->e);
     pthread_mutex_unlock(&w->e->lock);
@@ -103,7 +102,7 @@ static void *WatchRoom(void *arg)
     int seen[MAX_SEEN], nSeen = 0, tick = 0;
     time_t start = time(NULL);
     while (StillInRoom(w)) {
-        int users = 0;
+        int users = 0, ownListed = 0;
         DIR *d = opendir(w->roomDir);
         struct dirent *de;
         while (d && (de = readdir(d)) != NULL) {
@@ -111,6 +110,7 @@ static void *WatchRoom(void *arg)
                 continue;
             int uid = atoi(de->d_name), known = 0;
             users++;
+            ownListed |= uid == w->uid;
             for (int i = 0; i < nSeen; i++)
                 known |= seen[i] == uid;
             if (uid == w->uid || known || nSeen == MAX_SEEN)
@@ -123,7 +123,7 @@ static void *WatchRoom(void *arg)
             closedir(d);
         if (++tick % 10 == 0 && w->e->callbacks[CB_STATS] && StillInRoom(w))
             ((OnStatsFn)w->e->callbacks[CB_STATS])(users, (int)(time(NULL) - start), 0, 0);
-        if (RoomLost(w) && w->e->callbacks[CB_LEAVE])
+        if (RoomLost(w, ownListed) && w->e->callbacks[CB_LEAVE])
             ((OnVoidFn)w->e->callbacks[CB_LEAVE])();
         usleep(100 * 1000);
     }
