@@ -9,14 +9,14 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
     public class SynchronizationHelper
     {
         /// <summary>
-        /// Captured in the constructor; null when constructed on a thread with no synchronization
-        /// context.
+        /// Captured in the constructor; on a thread with no synchronization context, the default
+        /// one (Send runs the action at once, Post on the thread pool).
         /// </summary>
         private SynchronizationContext SynchronizationContext { get; }
 
         public SynchronizationHelper()
         {
-            SynchronizationContext = SynchronizationContext.Current;
+            SynchronizationContext = SynchronizationContext.Current ?? new SynchronizationContext();
         }
 
         public void Invoke( Action action )

@@ -109,6 +109,27 @@ namespace BRIRONO.Tests
         }
     }
 
+    public class SynchronizationHelperTests
+    {
+        [Fact]
+        public void HelperMadeOnAThreadWithoutAContextRunsItsActions()
+        {
+            SynchronizationHelper helper = null;
+            var thread = new System.Threading.Thread(() => helper = new SynchronizationHelper());
+            thread.Start();
+            thread.Join();
+
+            bool sent = false;
+            helper.Invoke(() => sent = true);
+            Assert.True(sent);
+            using (var posted = new System.Threading.ManualResetEventSlim())
+            {
+                helper.InvokeAsync(posted.Set);
+                Assert.True(posted.Wait(5000));
+            }
+        }
+    }
+
     public class MessageTests
     {
         [Fact]
