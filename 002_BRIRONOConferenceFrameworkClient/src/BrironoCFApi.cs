@@ -184,6 +184,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 				// Reuse is keyed only on size; the offsets and scale follow from the size, so an
 				// equal size gives the same image.
 				if (_lastNoVidBmp == null || _lastNoVidBmp.Width != maxW || _lastNoVidBmp.Height != maxH) {
+					_lastNoVidBmp?.Dispose();
 					_lastNoVidBmp = new Bitmap(maxW, maxH, PixelFormat.Format24bppRgb);       // Remember: SVG bounds not necessarily in reference to image size
 					using (Graphics g = Graphics.FromImage(_lastNoVidBmp)) {
 						g.TranslateTransform(xOffset, yOffset);
