@@ -51,7 +51,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
         static readonly Regex PWNumberCheckRegex = new Regex(@"\d+", RegexOptions.ECMAScript | RegexOptions.Compiled);
         static readonly Regex PWLowerCheckRegex = new Regex(@"[a-z]", RegexOptions.ECMAScript | RegexOptions.Compiled);
         static readonly Regex PWUpperCheckRegex = new Regex(@"[A-Z]", RegexOptions.ECMAScript | RegexOptions.Compiled);
-        static readonly Regex PWSymbolCheckRegex = new Regex(@".[!,@,#,$,%,^,&,*,?,_,~,-,£,(,)]", RegexOptions.ECMAScript | RegexOptions.Compiled);
+        static readonly Regex PWSymbolCheckRegex = new Regex(@"[!,@,#,$,%,^,&,*,?,_,~,-,£,(,)]", RegexOptions.ECMAScript | RegexOptions.Compiled);
         public PasswordScore GetPasswordScore(string password)
         {
             bool isMinLengthFailure = password == null || password.Length < Math.Max(4, PasswordPolicy_MinLength);
