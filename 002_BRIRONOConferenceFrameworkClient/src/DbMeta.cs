@@ -175,20 +175,16 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
             }
         }
 
-        static System.Security.Cryptography.MD5Cng s_md5 = new System.Security.Cryptography.MD5Cng();
         static System.Security.Cryptography.SHA512Cng s_sha512 = new System.Security.Cryptography.SHA512Cng();
+        const int PassHashIterations = 100000;
 
         // Set the password by passing in the plaintext password
         public void SetPass(string pass)
         {
-            // first hash the raw password before salting
-            PassHash = System.Text.Encoding.UTF8.GetBytes(pass);
-            lock (s_md5)
-                PassHash = s_md5.ComputeHash(PassHash);
-
-            // new salt
+            // new salt, then the hash is derived from the raw password and the salt (PBKDF2)
             PassSalt = Guid.NewGuid().ToByteArray();
-            ApplySalt(PassHash);
+            using (var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(pass, PassSalt, PassHashIterations, System.Security.Cryptography.HashAlgorithmName.SHA256))
+                PassHash = kdf.GetBytes(16);
         }
 
         public void ApplySalt(byte[] passHash)
@@ -199,10 +195,9 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
 
         public bool Auth(string pass)
         {
-            var hash = System.Text.Encoding.UTF8.GetBytes(pass);
-            lock (s_md5)
-                hash = s_md5.ComputeHash(hash);
-            ApplySalt(hash);
+            byte[] hash;
+            using (var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(pass, PassSalt, PassHashIterations, System.Security.Cryptography.HashAlgorithmName.SHA256))
+                hash = kdf.GetBytes(16);
 
             for (int i = 0; i < hash.Length; ++i)
                 if (hash[i] != PassHash[i])
