@@ -407,8 +407,8 @@ namespace BRIRONO.Conference.Framework.ClientApp
             bool ret = BrironoCFApi.WebSocket.Call(endpointList, !Setts.IsQueueCall);
             if (ret == false)
             {
-                // When the send fails, the busy dialog stays open and ringing is not started; only
-                // the cancel button closes it.
+                // When the send fails, ringing is not started; the socket's error that follows logs
+                // off, which closes the busy dialog and shows the reason on the log-on screen.
                 MainVM.LogErr("Web socket send failed");
                 return;
             }

@@ -577,13 +577,10 @@ namespace BRIRONO.Conference.Framework.ClientApp
             var oldIsLoggedInValue = IsLoggedIn;
             IsLoggedIn = false;
 
-            if (NeedsReconnect)
+            if (oldIsLoggedInValue || NeedsReconnect)
             {
-                if (oldIsLoggedInValue || NeedsReconnect)
-                {
-                    NeedsReconnect = true;
-                    StartReconnectTimer();
-                }
+                NeedsReconnect = true;
+                StartReconnectTimer();
             }
         }
 
