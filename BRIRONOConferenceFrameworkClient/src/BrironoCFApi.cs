@@ -13,7 +13,6 @@ using Svg;
 using BRIRONO.Conference.Framework.Logging;
 using BRIRONO.Shared.UtilityLib;
 using System.Web;
-using APICommon = BRIRONO.Conference.Framework.ClientCommLib;
 
 namespace BRIRONO.Conference.Framework.ClientCommLib {
 	internal partial class BrironoCFApi : RefObject {
@@ -448,7 +447,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 			if (!m.Success) {
 				// CallAnswered errors and all OutgoingCall failures are let through to the switch
 				// below; every other failure is logged and dropped here.
-				if (m.ErrorCode != APICommon.ErrorCodes.CallAnswered && m.Command != MessageCommand.OutgoingCall) {      // Common, noisy failure when EP sends denial of incoming call that's already taken
+				if (m.ErrorCode != ErrorCodes.CallAnswered && m.Command != MessageCommand.OutgoingCall) {      // Common, noisy failure when EP sends denial of incoming call that's already taken
 					MainWnd.LogErr("Error " + m.ErrorCode + " from server for command:" + m.Command + ": " +
 						m.ErrorMessage);
 					return;
@@ -510,7 +509,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 							WebSocket.LeaveCall();
 						}
 					} else {
-						if (m.ErrorCode == APICommon.ErrorCodes.NoEndpointsAvailable)
+						if (m.ErrorCode == ErrorCodes.NoEndpointsAvailable)
 							MainWnd.OnCallEnded(CallTerminateReasons.NoEndpointsAvailable);
 						else {
 							MainWnd.LogErr("Call failed, err " + m.ErrorCode);
