@@ -10,6 +10,8 @@ using Newtonsoft.Json;
 
 using Svg;
 
+using WebSocketSharp;
+
 using BRIRONO.Conference.Framework.Logging;
 using BRIRONO.Shared.UtilityLib;
 using System.Web;
@@ -80,10 +82,9 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 				_callbackDelegates[7] = new ExDel.OnDrawNoVideo(OnDrawNoVideo);
 				fnPtrs[7] = Marshal.GetFunctionPointerForDelegate(_callbackDelegates[7]);
 
-				EngineType eType = EngineType.Agora;
 				// _p stays IntPtr.Zero on failure, and later CAPI calls still pass it without
 				// checking.
-				_p = CAPI.CreateBrironoCF(eType, fnPtrs, fnPtrs.Length);
+				_p = CAPI.CreateBrironoCF(EngineType.Agora, fnPtrs, fnPtrs.Length);
 				if (_p == IntPtr.Zero) MainWnd.LogErr("CreateBrironoCF failed");
 			} catch (Exception e) {
 				MainWnd.LogErr("Could not initialize BrironoCF.  " + e.Message);
@@ -204,8 +205,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		}
 
 		private float ProportionalScaleFactor(float newSz, float sz) {
-			float factor = newSz / sz;
-			return factor;
+			return newSz / sz;
 		}
 
 		/// <summary>
@@ -333,9 +333,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 					_epRegTimeout.EndJob();
 					_epRegTimeout.Dispose();
 					_epRegTimeout = null;
-					// 4009 is an application close code (the 4000-4999 range is reserved for
-					// private use in the WebSocket protocol).
-					WebSocket.Close(4009);      // Do DAL_API: DeviceAuthException
+					WebSocket.Close((int)TerminateReason.RegisterTimeout);      // Do DAL_API: DeviceAuthException
 				}
 			});
 		}
@@ -346,7 +344,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 				_epRegTimeout.Dispose();
 				_epRegTimeout = null;
 			}
-			if (closeStatusCode == 1000)
+			if (closeStatusCode == (int)CloseStatusCode.Normal)
 				MainWnd?.LogInfo("Web socket closed");
 			else
 				MainWnd?.LogErr("Web socket closed, status code " + closeStatusCode);
@@ -464,7 +462,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 							_epRegTimeout.Dispose();
 							_epRegTimeout = null;
 						}
-						EndpointInfo epInfo = (EndpointInfo)m.GetJsonDataObject<EndpointRegisteredParams>();
+						EndpointInfo epInfo = m.GetJsonDataObject<EndpointRegisteredParams>();
 						if (string.IsNullOrEmpty(epInfo.APIKey)) {
 							MainWnd.LogErr("Agora API key is not set up");
 							WebSocket.Close();
@@ -495,7 +493,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 					break;
 				case MessageCommand.UpdateUserListEntry:
 					if (m.Success && IsConnected()) {
-						UserListEntry userEntry = ((UpdateUserListEntryParams)m.GetJsonDataObject<UpdateUserListEntryParams>());
+						UserListEntry userEntry = m.GetJsonDataObject<UpdateUserListEntryParams>();
 						MainWnd.UpdateUserListEntry(userEntry);
 					}
 					break;

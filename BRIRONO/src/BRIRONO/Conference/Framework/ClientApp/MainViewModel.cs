@@ -15,6 +15,7 @@ using System.Windows.Threading;
 using BRIRONOGuiCallbacks = BRIRONO.Conference.Framework.ClientCommLib.IBrironoCFGui;
 using System.Reflection;
 using System.Diagnostics;
+using WebSocketSharp;
 
 
 namespace BRIRONO.Conference.Framework.ClientApp
@@ -505,7 +506,7 @@ namespace BRIRONO.Conference.Framework.ClientApp
 
         private void SetErrorReason(int? closeStatusCode, string defaultMsg)
         {
-            if (closeStatusCode == 1000)
+            if (closeStatusCode == (int)CloseStatusCode.Normal)
             {
                 LoginVM.LoginFailReason = string.Empty;
             }
