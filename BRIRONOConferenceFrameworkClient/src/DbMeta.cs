@@ -58,7 +58,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
             if (isMinLengthFailure)
                 return PasswordScore.Invalid;
 
-            int passScore = 1;
+            int passScore = (int)PasswordScore.VeryWeak;
 
             if(PasswordPolicy_CharCheck != default(PasswordCharCheck))
             {
@@ -100,7 +100,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
             if ((hasLowers | hasUppers | hasNumbers) & hasSymbols)
                 passScore++;
 
-            passScore = Math.Min(Math.Max(passScore, 1), 5);
+            passScore = Math.Min(Math.Max(passScore, (int)PasswordScore.VeryWeak), (int)PasswordScore.VeryStrong);
 
             return (PasswordScore)passScore;
         }

@@ -13,8 +13,8 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
     }
 
     /// <summary>
-    /// Numbers travel on the wire; 1 to 6 follow NoOp in order and SetEndpointVisible is pinned at
-    /// 7.
+    /// Numbers travel on the wire; 1 to 5 follow NoOp in order, 6 is unused and SetEndpointVisible
+    /// is pinned at 7.
     /// </summary>
     internal enum MessageCommand
     {
@@ -58,7 +58,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
 
         /// <summary>
         /// Continues from 4005, so InvalidCredentials is 4006 and the list ends with
-        /// KioskAuthKeyChanged at 4018.
+        /// KioskAuthKeyChanged at 4017.
         /// </summary>
         [StringValue( "Username and/or Password are incorrect." )]
         InvalidCredentials,

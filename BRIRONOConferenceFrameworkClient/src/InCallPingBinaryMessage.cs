@@ -37,12 +37,11 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
                     return;
                 }
 
-                var bytes = value;
                 long val = 0;
                 for(int i=0; i<8; i++)
                 {
                     val <<= 8;
-                    val |= (bytes[i] & 0xFF);
+                    val |= (value[i] & 0xFF);
                 }
 
                 ChannelId = val;

@@ -8,7 +8,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
         public static readonly DateTime BuildTimeStamp = DateTime.FromBinary(5247926712167512151L);
         public const string BuildMachine = "BUILD2";
         public const string RevisionString = "419";
-        public const int RevisionNumber = 0x1A3;
+        public const int RevisionNumber = 419;
         public const string RevisionNumberString = "419";
     }
 }

@@ -319,9 +319,8 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
         //-------------------
         private static string GetSettingsDir()
         {
-            var sDir = Environment.GetFolderPath( Environment.SpecialFolder.ApplicationData ) +
+            return Environment.GetFolderPath( Environment.SpecialFolder.ApplicationData ) +
                 "\\BRIRONO_CF_App\\";
-            return sDir;
         }
 
         //-----------------------
