@@ -198,8 +198,7 @@ namespace BRIRONO.Conference.Framework.ClientApp
             set 
             {
                 // The early return stops an unchanged value from being sent to the speaker again.
-                // Convert.ToInt32 on an int leaves it as it is.
-                if (_speakerLevel == Convert.ToInt32(value))
+                if (_speakerLevel == value)
                     return;
 
                 Set(ref _speakerLevel, value); 

@@ -71,9 +71,7 @@ namespace BRIRONO.Conference.Framework.ClientApp
         {
             get
             {
-                string szRevision = String.Empty;
-                Version v = null;
-                GetVersionAndSVNRevisionFromFileVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location,out szRevision,out v);
+                GetVersionAndSVNRevisionFromFileVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location,out string szRevision,out Version v);
 
                 return String.Format("{0} (r{1})", v.ToString(3), szRevision);
             }
@@ -81,11 +79,9 @@ namespace BRIRONO.Conference.Framework.ClientApp
 
         internal void GetVersionAndSVNRevisionFromFileVersionInfo(string filename, out string szRevision, out System.Version v)
         {
-            System.Diagnostics.FileVersionInfo fvi = null;
-
             try
             {
-                fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(filename);
+                var fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(filename);
                 szRevision = fvi.ProductVersion;
                 v = new System.Version(fvi.FileVersion);
             }
@@ -630,10 +626,9 @@ namespace BRIRONO.Conference.Framework.ClientApp
         private void Reconnect(bool ForceLogoffOtherUsers)
         {
             CurrentConnectAttempts++;
-            string DialogMessage = $"Reconnecting... attempt #{CurrentConnectAttempts}";
             LoginParams lp = new LoginParams()
             {
-                DialogMessage = DialogMessage,
+                DialogMessage = $"Reconnecting... attempt #{CurrentConnectAttempts}",
                 ForceOtherUsersLogout = ForceLogoffOtherUsers
             };
             LoginVM.LoginUserCommand.Execute(lp);
@@ -975,7 +970,7 @@ namespace BRIRONO.Conference.Framework.ClientApp
                 if (_micDevices != null)
                     return _micDevices;
                 _micDevices = new List<DeviceObj>();
-                _micDevices.Add(new DeviceObj() { ID = null, Name = "[System Default]" });
+                _micDevices.Add(DeviceObj.SystemDefaultItem);
                 var arr = _api.GetAllMicDevices();
                 for (int j = 0; j < arr.Length; j += 2)
                 {
@@ -992,7 +987,7 @@ namespace BRIRONO.Conference.Framework.ClientApp
                 if (_speakerDevices != null)
                     return _speakerDevices;
                 _speakerDevices = new List<DeviceObj>();
-                _speakerDevices.Add(new DeviceObj() { ID = null, Name = "[System Default]" });
+                _speakerDevices.Add(DeviceObj.SystemDefaultItem);
                 var arr = _api.GetAllSpeakerDevices();
                 for (int j = 0; j < arr.Length; j += 2)
                 {
