@@ -1,26 +1,13 @@
 using System;
-
-
-
-
-
 using System.Threading.Tasks;
-
 using System.Windows;
 
-
-
 namespace DorneLix
-
 {
     /// <summary>
-
     /// Interaction logic for App.xaml
-
     /// </summary>
-
     public partial class App : Application
-
     {
         public App()
         {
@@ -41,5 +28,4 @@ namespace DorneLix
             BRIRONO.Conference.Framework.Logging.Log.Err("An unhandled exception has occurred:\r\n\r\n" + (exc?.ToString() ?? "[NULL]"), 0);
         }
     }
-
 }

@@ -1,27 +1,10 @@
-using System; 
-
-
-
-
-using System.ComponentModel; 
-
-using System.Windows; 
-
-using System.Windows.Controls; 
-
-
-
-
-
-
-
-
-using System.Windows.Threading; 
-
- 
+using System;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
 
 namespace BRIRONO.Conference.Framework.ClientApp
-
 {
     /// <summary>
     /// Interaction logic for BusyIndicator.xaml

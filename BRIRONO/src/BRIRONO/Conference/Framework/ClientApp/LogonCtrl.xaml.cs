@@ -9,7 +9,7 @@ using BRIRONO.Shared;
 namespace BRIRONO.Conference.Framework.ClientApp
 {
     /// <summary>
-    /// LogonCtrl.xaml 的交互逻辑
+    /// Interaction logic for LogonCtrl.xaml
     /// </summary>
     public partial class LogonCtrl : UserControl
     {
