@@ -22,7 +22,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		/// Callbacks arrive from native threads; every GUI-touching callback marshals through this
 		/// helper before calling MainWnd.
 		/// </summary>
-		SynchronizationHelper syncHelper;
+		SynchronizationHelper _syncHelper;
 		/// <summary>
 		/// Holds the callback delegates for this object's lifetime so the GC cannot collect them
 		/// while native code still has their function pointers.
@@ -58,8 +58,8 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		/// The order of fnPtrs is the contract with the native library: index 0 is OnError through
 		/// index 7 OnDrawNoVideo. Reordering here must match the native side.
 		/// </summary>
-		public BrironoCFApi(IBrironoCFGui guiHandler, SynchronizationHelper _syncHelper) {
-			syncHelper = _syncHelper;
+		public BrironoCFApi(IBrironoCFGui guiHandler, SynchronizationHelper syncHelper) {
+			_syncHelper = syncHelper;
 			MainWnd = guiHandler;
 			try {
 				// _callbackDelegates contains delegates that can be called from native code => No GCed because pinned
@@ -96,7 +96,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		private void OnError(string msg) {
 			if (MainWnd == null)
 				return;
-			syncHelper.Invoke(() => {
+			_syncHelper.Invoke(() => {
 				MainWnd.LogErr("KioCall error: " + msg);
 			});
 		}
@@ -104,7 +104,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		private void OnWarning(string msg) {
 			if (MainWnd == null)
 				return;
-			syncHelper.Invoke(() => {
+			_syncHelper.Invoke(() => {
 				MainWnd.LogWarn("KioCall warning: " + msg);
 			});
 		}
@@ -112,7 +112,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		private void OnMsg(string msg) {
 			if (MainWnd == null)
 				return;
-			syncHelper.Invoke(() => {
+			_syncHelper.Invoke(() => {
 				MainWnd.LogInfo("KioCall message: " + msg);
 			});
 		}
@@ -125,7 +125,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		private void OnLeave() {
 			if (!IsCallActive())
 				return;
-			syncHelper.Invoke(() => {
+			_syncHelper.Invoke(() => {
 				if (!WebSocket._leavingCall) {
 					_sentOnCallEnded = true;
 					CAPI.DoOnLeaveTasks_BrironoCF(_p);
@@ -138,7 +138,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		private void OnAgoraStats(int users, int callSec, int rxBytes, int txBytes) {
 			if (MainWnd == null)
 				return;
-			syncHelper.Invoke(() => {
+			_syncHelper.Invoke(() => {
 				MainWnd.OnCallStats(users, callSec, rxBytes, txBytes);
 			});
 		}
@@ -146,7 +146,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		private void OnUserJoined(int uid) {
 			if (MainWnd == null)
 				return;
-			syncHelper.Invoke(() => {
+			_syncHelper.Invoke(() => {
 				MainWnd.OnUserJoined(uid);
 			});
 		}
@@ -154,7 +154,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		private void OnUpdateGui() {
 			if (MainWnd == null)
 				return;
-			syncHelper.Invoke(() => {
+			_syncHelper.Invoke(() => {
 				MainWnd.OnUpdateGui();
 			});
 		}
@@ -290,7 +290,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		#region ---------------------- WebSocket ----------------------
 
 		void OpenWebSocket(string fullUrl) {
-			WebSocket = new ClientWebSocket(syncHelper);
+			WebSocket = new ClientWebSocket(_syncHelper);
 			WebSocket.OnOpen += new ClientWebSocket.OnOpenHandler(OnWebSocketOpen);
 			WebSocket.OnClose += new ClientWebSocket.OnCloseHandler(OnWebSocketClose);
 			WebSocket.OnError += new ClientWebSocket.OnErrorHandler(OnWebSocketError);
@@ -326,7 +326,7 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		}
 
 		void OnEPRegTimeout() {
-			syncHelper.Invoke(() => {
+			_syncHelper.Invoke(() => {
 				lock (WebSocket) {
 					if (_epRegTimeout == null)
 						return;
@@ -601,15 +601,15 @@ namespace BRIRONO.Conference.Framework.ClientCommLib {
 		}
 
 		/// <summary>
-		/// v is the room name (the call id as a string). With no encryption mode the password is
+		/// roomName is the call id as a string. With no encryption mode the password is
 		/// dropped so the engine joins unencrypted.
 		/// </summary>
-		public Result JoinRoom(string v, string pw, string encrMode, int agoraVidProfile, bool swapWH) {
+		public Result JoinRoom(string roomName, string pw, string encrMode, int agoraVidProfile, bool swapWH) {
 			if (encrMode == null)       // Don't specify pw if encrMode is mull
 				pw = null;
 			// Both flags are cleared so the new call's engine leave is reported again.
 			WebSocket._leavingCall = _sentOnCallEnded = false;
-			Result engRes = new Result(CAPI.JoinRoom_BrironoCF(_p, MainWnd.RenderSurfaceHandle, v, null, pw, encrMode, agoraVidProfile, swapWH));
+			Result engRes = new Result(CAPI.JoinRoom_BrironoCF(_p, MainWnd.RenderSurfaceHandle, roomName, null, pw, encrMode, agoraVidProfile, swapWH));
 			if (engRes.errCode == 0) {
 				// After a successful join, volume is forced to 90 and the current mute state is
 				// re-applied so the GUI and engine agree.

@@ -296,15 +296,15 @@ namespace BRIRONO.Conference.Framework.ClientCommLib
 
             // Write the JSON file out
             using( var stm = new FileStream( sTempPath, FileMode.Create, FileAccess.Write ) )
-            using( var stmRdr = new StreamWriter( stm, Encoding.UTF8, 4096 ) )
-            using( var jsonWrt = new JsonTextWriter( stmRdr ) )
+            using( var stmWrt = new StreamWriter( stm, Encoding.UTF8, 4096 ) )
+            using( var jsonWrt = new JsonTextWriter( stmWrt ) )
             {
                 jsonWrt.Formatting = Newtonsoft.Json.Formatting.Indented;
                 JsonSerializer.CreateDefault().Serialize( jsonWrt, this, typeof( Settings ) );
                 // Flushes every layer and asks the OS to write to disk before the temp file is
                 // checked and moved.
                 jsonWrt.Flush();
-                stmRdr.Flush();
+                stmWrt.Flush();
                 stm.Flush( true );
             }
 
